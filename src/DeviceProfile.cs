@@ -51,7 +51,7 @@ namespace TorriTec.Launcher
         /// Every accepted SPKI must start with exactly these 27 bytes. VerifySignature copies the
         /// 64 bytes after them as the key coordinates.
         /// </summary>
-        private static readonly byte[] CanonicalSpkiPrefix = {
+        internal static readonly byte[] CanonicalSpkiPrefix = {
             0x30, 0x59, 0x30, 0x13, 0x06, 0x07, 0x2a, 0x86, 0x48, 0xce,
             0x3d, 0x02, 0x01, 0x06, 0x08, 0x2a, 0x86, 0x48, 0xce, 0x3d,
             0x03, 0x01, 0x07, 0x03, 0x42, 0x00, 0x04
@@ -308,7 +308,11 @@ namespace TorriTec.Launcher
             // as "unconfigured".
             if (string.IsNullOrEmpty(ApiOrigin) || ApiOrigin[0] == '_')
                 return new List<Uri>();
-            List<Uri> origins = RequireHttpsApiBases(LauncherLogRecord.DecodeValue(ApiOrigin));
+            // Where the pinned origin gives no value, the NIKI_API_ORIGIN setting names the origins.
+            string configured = LauncherLogRecord.DecodeValue(ApiOrigin);
+            if (string.IsNullOrEmpty(configured))
+                configured = Environment.GetEnvironmentVariable("NIKI_API_ORIGIN");
+            List<Uri> origins = RequireHttpsApiBases(configured);
             PromotePreferredOrigin(origins);
             return origins;
         }
