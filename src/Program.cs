@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 
 namespace TorriTec.Launcher
@@ -8,7 +9,15 @@ namespace TorriTec.Launcher
     /// </summary>
     internal static class Program
     {
-        private const string Usage = "usage: Launcher.exe language <game-root> [<code>] | install <game-root> [--language <code>]";
+        private const string Usage = "usage: Launcher.exe COMMAND ..., where COMMAND is one of\n"
+            + "  language <game-root> [<code>]\n  install <game-root> [--language <code>]\n"
+            + "  login <identifier> <password> [--remember]\n  verify-device <challenge-id> [<code>] [<label>]\n"
+            + "  resend-code <challenge-id>\n  register <email>\n  register-verify <challenge-id> <code>\n"
+            + "  register-complete <challenge-id> <password> <repeat> [--remember]\n  telegram [--remember]\n"
+            + "  telegram-status <challenge-id>\n  telegram-complete <challenge-id> [<password> <repeat>] [--remember]\n"
+            + "  restore <session-token>\n  ticket <session-token> [<tool>...]\n"
+            + "  env-signal <front-pass> <stage> <tool>...\n  logout <session-token>\n"
+            + "The account commands take the API's origins from NIKI_API_ORIGIN.";
 
         private static int Main(string[] args)
         {
@@ -42,7 +51,14 @@ namespace TorriTec.Launcher
                         GameLanguage.SaveCode(args[1], GameLanguage.InstallerCode(args, args[1]));
                         ShowLanguage(args[1], output);
                         return 0;
+                    default:
+                        return RunAccountCommand(command, args, output);
                 }
+            }
+            catch (LauncherAuthApiException exception)
+            {
+                output.WriteLine("error: " + exception.Error + " (HTTP " + exception.Status.ToString(CultureInfo.InvariantCulture) + ")");
+                return 1;
             }
             catch (ArgumentException exception)
             {
@@ -51,6 +67,120 @@ namespace TorriTec.Launcher
             }
             output.WriteLine(Usage);
             return 2;
+        }
+
+        /// <summary>
+        /// The account jobs, each one call of the client as the launcher builds it. Returns 2 for
+        /// a command it does not know or a wrong argument count.
+        /// </summary>
+        private static int RunAccountCommand(string command, string[] args, TextWriter output)
+        {
+            bool remember = Array.IndexOf(args, "--remember") > 0;
+            string[] words = Array.FindAll(args, delegate(string arg) { return arg != "--remember"; });
+            int count = words.Length - 1;
+            LauncherAuthClient client = new LauncherAuthClient(
+                LauncherAuthClient.ResolveBaseOrigins(Environment.GetEnvironmentVariable("NIKI_API_ORIGIN")));
+            LauncherAuthResponse response;
+            switch (command)
+            {
+                case "login":
+                    if (count != 2) return Refuse(output);
+                    response = client.Login(words[1], words[2], remember, null);
+                    break;
+                case "verify-device":
+                    if (count < 1 || count > 3) return Refuse(output);
+                    response = client.VerifyDevice(words[1], count > 1 ? words[2] : null, count > 2 ? words[3] : null);
+                    break;
+                case "resend-code":
+                    if (count != 1) return Refuse(output);
+                    response = client.ResendCode(words[1]);
+                    break;
+                case "register":
+                    if (count != 1) return Refuse(output);
+                    response = client.RegisterStart(words[1], null);
+                    break;
+                case "register-verify":
+                    if (count != 2) return Refuse(output);
+                    response = client.RegisterVerify(words[1], words[2]);
+                    break;
+                case "register-complete":
+                    if (count != 3) return Refuse(output);
+                    response = client.RegisterComplete(words[1], words[2], words[3], remember);
+                    break;
+                case "telegram":
+                    if (count != 0) return Refuse(output);
+                    response = client.TelegramStart(remember, null);
+                    break;
+                case "telegram-status":
+                    if (count != 1) return Refuse(output);
+                    response = client.TelegramStatus(words[1]);
+                    break;
+                case "telegram-complete":
+                    if (count != 1 && count != 3) return Refuse(output);
+                    response = client.TelegramComplete(words[1], count > 1 ? words[2] : null, count > 1 ? words[3] : null,
+                        remember ? (bool?)true : null);
+                    break;
+                case "restore":
+                    if (count != 1) return Refuse(output);
+                    response = client.RestoreSession(words[1]);
+                    break;
+                case "ticket":
+                    if (count < 1) return Refuse(output);
+                    response = client.MintTicket(words[1], Tail(words, 2));
+                    break;
+                case "env-signal":
+                    if (count < 3) return Refuse(output);
+                    output.WriteLine("answered: " + (client.SendEnvSignal(words[1], words[2], Tail(words, 3)) ? "yes" : "no"));
+                    return 0;
+                case "logout":
+                    if (count != 1) return Refuse(output);
+                    client.Logout(words[1]);
+                    output.WriteLine("signed out");
+                    return 0;
+                default:
+                    return Refuse(output);
+            }
+            Print(response, output);
+            return 0;
+        }
+
+        private static int Refuse(TextWriter output)
+        {
+            output.WriteLine(Usage);
+            return 2;
+        }
+
+        private static string[] Tail(string[] words, int start)
+        {
+            string[] tail = new string[Math.Max(0, words.Length - start)];
+            Array.Copy(words, start, tail, 0, tail.Length);
+            return tail;
+        }
+
+        /// <summary>
+        /// Each field the API set, "name: value" a line.
+        /// </summary>
+        private static void Print(LauncherAuthResponse response, TextWriter output)
+        {
+            Field(output, "status", response.Status);
+            Field(output, "challengeId", response.ChallengeId);
+            Field(output, "sessionToken", response.SessionToken);
+            Field(output, "ticket", response.Ticket);
+            Field(output, "frontPass", response.FrontPass);
+            if (response.FrontPass != null)
+            {
+                byte[] pass;
+                Field(output, "frontPassValid", LauncherAuthResponse.TryDecodeFrontPass(response.FrontPass, out pass) ? "yes" : "no");
+            }
+            Field(output, "link", response.Link);
+            Field(output, "error", response.Error);
+            Field(output, "limit", response.Limit.HasValue ? response.Limit.Value.ToString(CultureInfo.InvariantCulture) : null);
+        }
+
+        private static void Field(TextWriter output, string name, string value)
+        {
+            if (value != null)
+                output.WriteLine(name + ": " + value);
         }
 
         private static void ShowLanguage(string root, TextWriter output)

@@ -32,8 +32,8 @@ namespace TorriTec.Launcher.Tests
         [Fact]
         public void CollectReadsThisMachineAndPersistsTheInstallId()
         {
-            string root = Scratch.Directory();
-            string data = Scratch.Directory();
+            string root = StandIns.Directory();
+            string data = StandIns.Directory();
             File.WriteAllText(Path.Combine(root, "manifest.json"), "{}");
             DeviceProfileFields fields = DeviceProfileCollector.Collect(root, data, typeof(Program).Assembly.Location);
             Assert.True(DeviceProfile.IsLowerHex(fields.DeviceFingerprint, 64));
@@ -135,7 +135,7 @@ namespace TorriTec.Launcher.Tests
         [Fact]
         public void InstallGuidIsCreatedKeptAndReplacedWhenCorrupt()
         {
-            string data = Scratch.Directory();
+            string data = StandIns.Directory();
             string state;
             string created = DeviceProfile.LoadOrCreateInstallGuid(data, out state);
             Assert.Equal("created", state);

@@ -1,0 +1,44 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Text.RegularExpressions;
+
+namespace TorriTec.Launcher.Tests
+{
+    /// <summary>
+    /// The stand-ins stubs/hosts.sh starts, and the start as a user runs it.
+    /// </summary>
+    internal static class StandIns
+    {
+        internal const string ApiOrigin = "https://localhost:8443/";
+        internal static readonly string State = Environment.GetEnvironmentVariable("TORRITEC_STUB_STATE") ?? "/var/tmp/torritec-stubs";
+
+        internal static string Start(out int code, params string[] args)
+        {
+            Environment.SetEnvironmentVariable("NIKI_API_ORIGIN", ApiOrigin);
+            StringWriter output = new StringWriter();
+            code = Program.Run(args, TextReader.Null, output);
+            return output.ToString();
+        }
+
+        /// <summary>The value of a "name: value" line the start printed.</summary>
+        internal static string Field(string output, string name)
+        {
+            Match match = Regex.Match(output, "^" + name + ": (.*)$", RegexOptions.Multiline);
+            return match.Success ? match.Groups[1].Value.TrimEnd('\r') : null;
+        }
+
+        internal static string Get(string url)
+        {
+            using (WebClient web = new WebClient())
+                return web.DownloadString(url).Trim();
+        }
+
+        internal static string Directory()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "launcher-tests", Path.GetRandomFileName());
+            System.IO.Directory.CreateDirectory(path);
+            return path;
+        }
+    }
+}
