@@ -17,7 +17,8 @@ namespace TorriTec.Launcher
             + "  telegram-status <challenge-id>\n  telegram-complete <challenge-id> [<password> <repeat>] [--remember]\n"
             + "  restore <session-token>\n  ticket <session-token> [<tool>...]\n"
             + "  env-signal <front-pass> <stage> <tool>...\n  logout <session-token>\n"
-            + "The account commands take the API's origins from NIKI_API_ORIGIN.";
+            + "  device-profile <game-root>\n"
+            + "The account and device-profile commands take the API's origins from NIKI_API_ORIGIN.";
 
         private static int Main(string[] args)
         {
@@ -51,6 +52,10 @@ namespace TorriTec.Launcher
                         GameLanguage.SaveCode(args[1], GameLanguage.InstallerCode(args, args[1]));
                         ShowLanguage(args[1], output);
                         return 0;
+                    case "device-profile":
+                        if (args.Length != 2)
+                            break;
+                        return RunDeviceProfile(args[1], output);
                     default:
                         return RunAccountCommand(command, args, output);
                 }
@@ -67,6 +72,25 @@ namespace TorriTec.Launcher
             }
             output.WriteLine(Usage);
             return 2;
+        }
+
+        /// <summary>
+        /// The step before a game starts, for device slot 1. Only a ban stops the game: exit 3.
+        /// </summary>
+        private static int RunDeviceProfile(string gameRoot, TextWriter output)
+        {
+            try
+            {
+                output.WriteLine("result: " + DeviceProfile.RunBeforeGameStart(gameRoot, 1));
+                output.WriteLine("the game may start");
+                return 0;
+            }
+            catch (LauncherBannedException exception)
+            {
+                output.WriteLine("result: banned");
+                output.WriteLine(exception.Message);
+                return 3;
+            }
         }
 
         /// <summary>

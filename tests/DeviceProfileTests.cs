@@ -16,6 +16,23 @@ namespace TorriTec.Launcher.Tests
         private const string KeyId = "aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa";
 
         [Fact]
+        public void BeforeGameStartTheProfileIsRecorded()
+        {
+            StandIns.UseApi();
+            Assert.Equal("recorded", DeviceProfile.RunBeforeGameStart(StandIns.Directory(), 1));
+        }
+
+        [Fact]
+        public void ABannedDeviceKeyStopsTheGame()
+        {
+            byte[] spki;
+            GuardedLauncherMode3.SignDeviceProfile(9, delegate(byte[] key) { return key; }, out spki);
+            File.AppendAllText(Path.Combine(StandIns.State, "ban-list"), DeviceProfile.DeviceKeyId(spki) + "\n");
+            StandIns.UseApi();
+            Assert.Throws<LauncherBannedException>(delegate() { DeviceProfile.RunBeforeGameStart(StandIns.Directory(), 9); });
+        }
+
+        [Fact]
         public void DeviceKeySignatureVerifiesAndTheSlotKeepsItsKey()
         {
             byte[] message = Encoding.UTF8.GetBytes("niki-device-profile-v1\nmessage\n");

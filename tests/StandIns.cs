@@ -13,9 +13,15 @@ namespace TorriTec.Launcher.Tests
         internal const string ApiOrigin = "https://localhost:8443/";
         internal static readonly string State = Environment.GetEnvironmentVariable("TORRITEC_STUB_STATE") ?? "/var/tmp/torritec-stubs";
 
-        internal static string Start(out int code, params string[] args)
+        /// <summary>Points the launcher at the stand-in API, as a user's NIKI_API_ORIGIN does.</summary>
+        internal static void UseApi()
         {
             Environment.SetEnvironmentVariable("NIKI_API_ORIGIN", ApiOrigin);
+        }
+
+        internal static string Start(out int code, params string[] args)
+        {
+            UseApi();
             StringWriter output = new StringWriter();
             code = Program.Run(args, TextReader.Null, output);
             return output.ToString();
