@@ -17,7 +17,9 @@ namespace TorriTec.Launcher
             + "  telegram-status <challenge-id>\n  telegram-complete <challenge-id> [<password> <repeat>] [--remember]\n"
             + "  restore <session-token>\n  ticket <session-token> [<tool>...]\n"
             + "  env-signal <front-pass> <stage> <tool>...\n  logout <session-token>\n"
-            + "  device-profile <game-root>\n"
+            + "  device-profile <game-root>\n  probe <endpoint options> [--prefer-tls]\n  relay <endpoint options>\n"
+            + "Endpoint options: --host <ipv4> --port <n> [--tls-port <n> --sni <name0>,...,<name4>]\n"
+            + "  [--gate-port <n> --gate-sni <name>] [--front-pass <base64>]\n"
             + "The account and device-profile commands take the API's origins from NIKI_API_ORIGIN.";
 
         private static int Main(string[] args)
@@ -56,6 +58,9 @@ namespace TorriTec.Launcher
                         if (args.Length != 2)
                             break;
                         return RunDeviceProfile(args[1], output);
+                    case "probe":
+                    case "relay":
+                        return RunEndpointCommand(command, args, input, output);
                     default:
                         return RunAccountCommand(command, args, output);
                 }
@@ -91,6 +96,78 @@ namespace TorriTec.Launcher
                 output.WriteLine(exception.Message);
                 return 3;
             }
+        }
+
+        /// <summary>
+        /// probe reports how the endpoint answers; relay opens the five local ports and relays them
+        /// until standard input closes.
+        /// </summary>
+        private static int RunEndpointCommand(string command, string[] args, TextReader input, TextWriter output)
+        {
+            GameEndpoint endpoint = new GameEndpoint();
+            string frontPassText = null;
+            bool preferTls = false;
+            for (int i = 1; i < args.Length; i++)
+            {
+                string value = i + 1 < args.Length ? args[i + 1] : null;
+                switch (args[i])
+                {
+                    case "--prefer-tls": preferTls = true; continue;
+                    case "--host": endpoint.Host = value; break;
+                    case "--port": endpoint.Port = Port(value); break;
+                    case "--tls-port": endpoint.TlsPort = Port(value); break;
+                    case "--sni": endpoint.TlsSnis = value == null ? null : value.Split(','); break;
+                    case "--gate-port": endpoint.GatePort = Port(value); break;
+                    case "--gate-sni": endpoint.GateSni = value; break;
+                    case "--front-pass": frontPassText = value; break;
+                    default: return Refuse(output);
+                }
+                if (value == null)
+                    return Refuse(output);
+                i++;
+            }
+            if (endpoint.Host == null || endpoint.Port < 0 || endpoint.TlsPort < 0 || endpoint.GatePort < 0)
+                return Refuse(output);
+            byte[] frontPass = null;
+            if (frontPassText != null && !LauncherAuthClient.TryDecodeFrontPass(frontPassText, out frontPass))
+            {
+                output.WriteLine("error: the front pass is not valid");
+                return 1;
+            }
+            if (command == "probe")
+            {
+                EndpointProbeResult result = GameTlsRelay.ProbeEndpoint(endpoint, preferTls, frontPass);
+                output.WriteLine("reachable: " + (result.Reachable ? "yes" : "no"));
+                output.WriteLine("tls: " + (result.UsedTls ? "yes" : "no"));
+                output.WriteLine("rtt_ms: " + result.RttMs.ToString(CultureInfo.InvariantCulture));
+                return result.Reachable ? 0 : 1;
+            }
+            try
+            {
+                using (GameTlsRelay relay = GameTlsRelay.Start(endpoint, frontPass))
+                {
+                    output.WriteLine("gateway: " + relay.GatewayDialAddress);
+                    output.WriteLine("gate: " + (relay.UsesGate ? "yes" : "no"));
+                    for (int offset = 0; offset < relay.LocalPorts.Length; offset++)
+                        output.WriteLine("port " + offset.ToString(CultureInfo.InvariantCulture) + ": " + relay.LocalPorts[offset].ToString(CultureInfo.InvariantCulture));
+                    output.Flush();
+                    input.ReadToEnd();
+                }
+            }
+            catch (InvalidOperationException exception)
+            {
+                output.WriteLine("error: " + exception.Message);
+                return 1;
+            }
+            output.WriteLine("relay stopped");
+            return 0;
+        }
+
+        /// <summary>-1 for a value that is not a port, which the caller refuses.</summary>
+        private static int Port(string value)
+        {
+            int port;
+            return int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out port) && port <= 65535 ? port : -1;
         }
 
         /// <summary>

@@ -2,7 +2,8 @@
 # Sets up this machine for the launcher and its stand-ins, and may run again at any time:
 # installs what is missing (Debian packages), seeds the machine GUID that Windows keeps in
 # HKLM\SOFTWARE\Microsoft\Cryptography into Mono's registry from /etc/machine-id, makes the
-# certificates and trusts their CA, and (re)starts the stand-in account API on 127.0.0.1:8443.
+# certificates and trusts their CA, and (re)starts the stand-ins: the account API on 127.0.0.1:8443,
+# and the game host at 10.77.0.2 in the network namespace gamehost (host side 10.77.0.1, over veth).
 # Certificates, process ids, logs and the ban list stay in $STATE, outside git.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
@@ -10,7 +11,7 @@ STATE=${TORRITEC_STUB_STATE:-/var/tmp/torritec-stubs}
 ACCOUNT=player@example.test:launcher-pass-1
 
 need=()
-for package in mono-devel ca-certificates-mono openssl python3 python3-cryptography; do
+for package in mono-devel ca-certificates-mono openssl python3 python3-cryptography iproute2; do
   dpkg -s "$package" >/dev/null 2>&1 || need+=("$package")
 done
 if [ ${#need[@]} -gt 0 ]; then
@@ -42,6 +43,18 @@ certificate() { # name, subjectAltName
     -extfile <(printf 'subjectAltName=%s\nextendedKeyUsage=serverAuth\n' "$2") -out "$STATE/$1.pem" 2>/dev/null
 }
 certificate api DNS:localhost,IP:127.0.0.1
+certificate game DNS:g0.game.test,DNS:g1.game.test,DNS:g2.game.test,DNS:g3.game.test,DNS:g4.game.test,DNS:gate.game.test
+
+ip netns list | grep -qw gamehost || ip netns add gamehost
+if ! ip link show veth-game >/dev/null 2>&1; then
+  ip link add veth-game type veth peer name veth-gamehost
+  ip link set veth-gamehost netns gamehost
+  ip addr add 10.77.0.1/24 dev veth-game
+  ip link set veth-game up
+  ip netns exec gamehost ip addr add 10.77.0.2/24 dev veth-gamehost
+  ip netns exec gamehost ip link set veth-gamehost up
+  ip netns exec gamehost ip link set lo up
+fi
 
 # Stops the stand-in a pid file names, then starts it again in the background.
 restart() { # name, command...
@@ -60,3 +73,6 @@ wait_port() { # host, port
 restart api /usr/bin/python3 "$here/account_api.py" --listen 127.0.0.1:8443 --origin https://localhost:8443/ \
   --cert "$STATE/api.pem" --key "$STATE/api.key" --ban-list "$STATE/ban-list" --account "$ACCOUNT"
 wait_port 127.0.0.1 8443
+restart game ip netns exec gamehost /usr/bin/python3 "$here/game_host.py" --host 10.77.0.2 \
+  --cert "$STATE/game.pem" --key "$STATE/game.key"
+wait_port 10.77.0.2 7000
