@@ -447,7 +447,7 @@ namespace TorriTec.Launcher
             return new Uri(normalizedOrigin, "test/");
         }
 
-        private static string DataDirectory()
+        internal static string DataDirectory()
         {
             string localData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             return string.IsNullOrEmpty(localData) ? null : Path.Combine(localData, "TorriTec");

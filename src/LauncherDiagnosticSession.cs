@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using TorriTec.Launcher;
 
 namespace TorriTec.Diagnostics
 {
@@ -15,11 +16,7 @@ namespace TorriTec.Diagnostics
 
         internal static string LogPath
         {
-            get
-            {
-                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                    "TorriTec", LogFileName);
-            }
+            get { return Path.Combine(DeviceProfile.DataDirectory(), LogFileName); }
         }
 
         internal static void Event(string category, string text)

@@ -12,7 +12,7 @@ ACCOUNT=player@example.test:launcher-pass-1
 
 need=()
 for package in mono-devel ca-certificates-mono openssl python3 python3-cryptography iproute2; do
-  dpkg -s "$package" >/dev/null 2>&1 || need+=("$package")
+  dpkg-query -W -f='${Status}' "$package" 2>/dev/null | grep -q 'ok installed' || need+=("$package")
 done
 if [ ${#need[@]} -gt 0 ]; then
   apt-get update -qq
