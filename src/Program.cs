@@ -75,6 +75,11 @@ namespace TorriTec.Launcher
                 output.WriteLine(exception.Message);
                 return 1;
             }
+            catch (IOException exception)
+            {
+                output.WriteLine("error: " + exception.Message);
+                return 1;
+            }
             output.WriteLine(Usage);
             return 2;
         }
