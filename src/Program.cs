@@ -80,8 +80,7 @@ namespace TorriTec.Launcher
                 output.WriteLine("error: " + exception.Message);
                 return 1;
             }
-            output.WriteLine(Usage);
-            return 2;
+            return Refuse(output);
         }
 
         /// <summary>
