@@ -612,6 +612,7 @@ namespace TorriTec.Launcher
             {
                 string bodySha = Sha256Hex(body);
                 LauncherAuthApiException lastNetworkError = null;
+                LauncherAuthApiException lastFailoverStatus = null;
                 for (int id = 0; id < origins.Count; id++)
                 {
                     Uri origin = origins[id];
@@ -720,13 +721,14 @@ namespace TorriTec.Launcher
                         networkFailure = true;
                     }
 
-                    // A transport failure moves on to the next origin. On the last origin, the
-                    // error from that final attempt is thrown.
+                    // A transport failure moves on to the next origin. On the last origin, a
+                    // failover status remembered from an earlier origin is thrown, else the error
+                    // from that final attempt.
                     if (networkFailure)
                     {
                         if (!hasNextOrigin)
                         {
-                            throw lastNetworkError;
+                            throw lastFailoverStatus ?? lastNetworkError;
                         }
                         continue;
                     }
@@ -743,11 +745,11 @@ namespace TorriTec.Launcher
                         int? throttleLimit = parsed != null && parsed.Limit.HasValue && parsed.Limit.Value > 0
                             ? (int?)parsed.Limit.Value
                             : null;
-                        lastNetworkError = new LauncherAuthApiException(
+                        lastFailoverStatus = new LauncherAuthApiException(
                             status, httpError, null, throttleLimit);
                         if (!hasNextOrigin)
                         {
-                            throw lastNetworkError;
+                            throw lastFailoverStatus;
                         }
                         continue;
                     }
@@ -773,7 +775,7 @@ namespace TorriTec.Launcher
                     PromoteOrigin(origin);
                     return parsed;
                 }
-                throw lastNetworkError ?? new LauncherAuthApiException(0, "network_error");
+                throw lastFailoverStatus ?? lastNetworkError ?? new LauncherAuthApiException(0, "network_error");
             }
             finally
             {
