@@ -2,6 +2,11 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text.RegularExpressions;
+using Xunit;
+
+// The test classes share the user's one key store: run them one at a time, so that no two create
+// the same device key at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace TorriTec.Launcher.Tests
 {
