@@ -276,12 +276,11 @@ namespace TorriTec.Launcher
             {
                 Collect = delegate()
                 {
-                    DeviceProfileFields fields = DeviceProfileCollector.Collect(
+                    return DeviceProfileCollector.Collect(
                         gameRoot, DataDirectory(), LauncherPath());
-                    return fields;
                 },
                 Sign = delegate(Func<byte[], byte[]> messageForSpki, out byte[] deviceSpki) {
-                    return TorriTec.ClientRelease.GuardedLauncherMode3.SignDeviceProfile(
+                    return GuardedLauncherMode3.SignDeviceProfile(
                         deviceSlot, messageForSpki, out deviceSpki);
                 },
                 Post = delegate(byte[] body, int timeoutMilliseconds, string deviceKeyId) {
@@ -295,7 +294,7 @@ namespace TorriTec.Launcher
                             break;
                         }
                     }
-                    return DeviceProfile.PostProfileToOrigins(origins, body,
+                    return PostProfileToOrigins(origins, body,
                         new HttpWebRequestCrashReportClient(), timeoutMilliseconds, deviceKeyId);
                 },
                 UnixNow = UnixNow
@@ -528,7 +527,7 @@ namespace TorriTec.Launcher
             }
             // Only the key id and device fingerprint are validated here. A null installation id or
             // MAC set becomes an empty line.
-            string message = "niki-device-profile-v1\n"
+            string message = MessageDomain + "\n"
                 + deviceKeyId + "\n"
                 + fields.DeviceFingerprint + "\n"
                 + (fields.InstallationIdHmac ?? "") + "\n"
@@ -626,10 +625,10 @@ namespace TorriTec.Launcher
             body.Text("cpu_arch", Clip(fields.CpuArch, 128));
             body.NullableNumber("cpu_logical_cores",
                 fields.CpuLogicalCores.HasValue && fields.CpuLogicalCores.Value >= 0
-                    ? (long?)fields.CpuLogicalCores.Value : (long?)null);
+                    ? (long?)fields.CpuLogicalCores.Value : null);
             body.NullableNumber("memory_bytes",
                 fields.MemoryBytes.HasValue && fields.MemoryBytes.Value >= 0
-                    ? fields.MemoryBytes : (long?)null);
+                    ? fields.MemoryBytes : null);
             body.Text("system_locale", Clip(fields.SystemLocale, 64));
             body.Text("ui_language", Clip(fields.UiLanguage, 64));
             body.Text("timezone_id", Clip(fields.TimezoneId, 64));
@@ -1137,7 +1136,7 @@ namespace TorriTec.Launcher
             // ".../test/v1/device/profile".
             Uri endpoint = new Uri(origin, EndpointPath);
             using (CancellationTokenSource cancellation = new CancellationTokenSource())
-            using (MemoryStream body_stream = new MemoryStream(body, false))
+            using (MemoryStream bodyStream = new MemoryStream(body, false))
             {
                 cancellation.CancelAfter(timeoutMilliseconds);
                 Task<CrashReportHttpResponse> task;
@@ -1146,7 +1145,7 @@ namespace TorriTec.Launcher
                     // Each attempt sends a fresh random 32-byte token as 64 hex characters. It is
                     // never stored.
                     task = http.SendAsync(new CrashReportHttpRequest("POST", endpoint,
-                        NewBearerSecret(), "application/json", body_stream, body.Length),
+                        NewBearerSecret(), "application/json", bodyStream, body.Length),
                         null, cancellation.Token);
                 }
                 catch (Exception exception)
