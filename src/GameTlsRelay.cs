@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
 using System.IO;
@@ -58,7 +59,7 @@ namespace TorriTec.Launcher
         private readonly Thread[] _acceptThreads;
         private readonly bool _useGate;
         private byte[] _frontPass;
-        private readonly System.Collections.Generic.List<TcpClient> _activeClients = new System.Collections.Generic.List<TcpClient>();
+        private readonly List<TcpClient> _activeClients = new List<TcpClient>();
         private volatile bool _disposed;
 
         private GameTlsRelay(GameEndpoint endpoint, IPAddress targetIp, TcpListener[] listeners, ushort[] localPorts, bool useGate, byte[] frontPass)
@@ -443,8 +444,7 @@ namespace TorriTec.Launcher
             {
                 return false;
             }
-            bool prod = false;
-            if (!prod && IPAddress.IsLoopback(parsed))
+            if (IPAddress.IsLoopback(parsed))
             {
                 return false;
             }
@@ -537,11 +537,10 @@ namespace TorriTec.Launcher
                     break;
                 }
 
-                TcpClient accepted = local;
                 // One background thread per connection, so a slow session does not block
                 // accepting.
                 Thread t = new Thread(
-                    delegate() { HandleConnection(accepted, offset); });
+                    delegate() { HandleConnection(local, offset); });
                 t.IsBackground = true;
                 t.Start();
             }
@@ -567,22 +566,20 @@ namespace TorriTec.Launcher
                 {
                     return;
                 }
-                const int connectTimeoutMs = ConnectTimeoutMs;
-                const int handshakeTimeoutMs = HandshakeTimeoutMs;
                 for (int attempt = 0; attempt < 2; attempt++)
                 {
                     SslProtocols requested = (SslProtocols)Thread.VolatileRead(ref _preferredProtocols);
                     upstream = new TcpClient(AddressFamily.InterNetwork);
                     upstream.NoDelay = true;
                     TrackClient(upstream);
-                    if (!ConnectWithTimeout(upstream, _targetIp, port, connectTimeoutMs))
+                    if (!ConnectWithTimeout(upstream, _targetIp, port, ConnectTimeoutMs))
                     {
                         return;
                     }
                     upstreamSsl = new SslStream(upstream.GetStream(), false, ValidateServerCertificate);
                     try
                     {
-                        if (!AuthenticateWithTimeout(upstreamSsl, upstream, sniHost, requested, handshakeTimeoutMs))
+                        if (!AuthenticateWithTimeout(upstreamSsl, upstream, sniHost, requested, HandshakeTimeoutMs))
                         {
                             return;
                         }
@@ -634,23 +631,19 @@ namespace TorriTec.Launcher
                 localClient.SendTimeout = 0;
 
                 localStream = localClient.GetStream();
-                Stream localToUpstreamSource = localStream;
-                Stream localToUpstreamDest = upstreamSsl;
-                TcpClient localCaptured = localClient;
-                TcpClient upstreamCloseCaptured = upstream;
                 localToUpstream = new Thread(
                     delegate()
                     {
                         try
                         {
-                            Pump(localToUpstreamSource, localToUpstreamDest);
+                            Pump(localStream, upstreamSsl);
                         }
                         catch (Exception) { }
                         finally
                         {
                             // When the game stops sending, half-close upstream so the server sees
                             // end of stream while replies can still flow back.
-                            SafeShutdownSend(upstreamCloseCaptured);
+                            SafeShutdownSend(upstream);
                         }
                     });
                 localToUpstream.IsBackground = true;
@@ -659,7 +652,7 @@ namespace TorriTec.Launcher
                 // Upstream-to-game runs on this thread. When it ends, the game gets end of stream,
                 // and the other pump has up to 2000 ms to finish.
                 Pump(upstreamSsl, localStream);
-                SafeShutdownSend(localCaptured);
+                SafeShutdownSend(localClient);
                 localToUpstream.Join(2000);
             }
             catch (Exception) { }
