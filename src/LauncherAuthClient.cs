@@ -116,13 +116,13 @@ namespace TorriTec.Launcher
         internal static List<Uri> ResolveBaseOriginsForRaw(string pinned, string overrideUrl, IEnumerable<string> verifiedMirrors)
         {
             // Index 0 is the preferred origin, and its path is the path every mirror inherits.
-            var role = new List<Uri>();
+            var origins = new List<Uri>();
             bool hasPinned = !string.IsNullOrEmpty(pinned);
             // A non-empty pin makes the override ignored completely, not merged.
             string source = hasPinned ? pinned : overrideUrl;
             if (string.IsNullOrEmpty(source))
             {
-                return role;
+                return origins;
             }
             // The source may list several origins separated by commas. Unparsable or rejected
             // entries are skipped silently.
@@ -132,17 +132,17 @@ namespace TorriTec.Launcher
                 Uri candidate = TryParseOrigin(entries[i], hasPinned);
                 if (candidate != null)
                 {
-                    AddUniqueOrigin(role, candidate);
+                    AddUniqueOrigin(origins, candidate);
                 }
             }
-            if (role.Count == 0)
+            if (origins.Count == 0)
             {
-                return role;
+                return origins;
             }
             // Mirrors from a pinned source must not be loopback. Override-only setups may use
             // loopback mirrors, but those must still be https.
-            AppendMirrorOrigins(role, verifiedMirrors, role[0].AbsolutePath, hasPinned);
-            return role;
+            AppendMirrorOrigins(origins, verifiedMirrors, origins[0].AbsolutePath, hasPinned);
+            return origins;
         }
 
         /// <summary>
@@ -162,12 +162,12 @@ namespace TorriTec.Launcher
                 // Loopback mirrors are rejected whenever a pin exists or the storage origin is
                 // real https. Only a dev setup with a loopback or http storage origin accepts
                 // them.
-                bool pinnedRole =
+                bool requireNonLoopbackHttps =
                     !string.IsNullOrEmpty(DecodeConfiguredOrigin()) ||
                     (string.Equals(_storageOrigin.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase) &&
                         !IsLoopbackUri(_storageOrigin));
                 string pathPrefix = _storageOrigin.AbsolutePath;
-                AppendMirrorOrigins(_origins, verifiedMirrors, pathPrefix, pinnedRole);
+                AppendMirrorOrigins(_origins, verifiedMirrors, pathPrefix, requireNonLoopbackHttps);
                 // The preferred origin is reduced to scheme, host and port and given the storage
                 // path. It is promoted only if that result already matches a known origin. An
                 // unknown host is never inserted here.
@@ -613,10 +613,10 @@ namespace TorriTec.Launcher
                 string bodySha = Sha256Hex(body);
                 LauncherAuthApiException lastNetworkError = null;
                 LauncherAuthApiException lastFailoverStatus = null;
-                for (int id = 0; id < origins.Count; id++)
+                for (int i = 0; i < origins.Count; i++)
                 {
-                    Uri origin = origins[id];
-                    bool hasNextOrigin = id + 1 < origins.Count;
+                    Uri origin = origins[i];
+                    bool hasNextOrigin = i + 1 < origins.Count;
                     Uri endpoint = new Uri(origin, relativePath);
                     // The signed path is recomputed per origin because mirrors and the primary may
                     // resolve to different absolute paths.
