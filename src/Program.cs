@@ -133,7 +133,7 @@ namespace TorriTec.Launcher
             if (endpoint.Host == null || endpoint.Port < 0 || endpoint.TlsPort < 0 || endpoint.GatePort < 0)
                 return Refuse(output);
             byte[] frontPass = null;
-            if (frontPassText != null && !LauncherAuthClient.TryDecodeFrontPass(frontPassText, out frontPass))
+            if (frontPassText != null && !LauncherAuthResponse.TryDecodeFrontPass(frontPassText, out frontPass))
             {
                 output.WriteLine("error: the front pass is not valid");
                 return 1;
