@@ -466,15 +466,16 @@ namespace TorriTec.Launcher
         private static bool ConnectWithTimeout(TcpClient client, IPAddress ip, int port, int timeoutMs)
         {
             IAsyncResult result = client.BeginConnect(ip, port, null, null);
-            using (WaitHandle handle = result.AsyncWaitHandle)
+            WaitHandle handle = result.AsyncWaitHandle;
+            if (!handle.WaitOne(timeoutMs))
             {
-                if (!handle.WaitOne(timeoutMs))
-                {
-                    // Closing the client abandons the pending connect. EndConnect is then never
-                    // called.
-                    SafeCloseClient(client);
-                    return false;
-                }
+                // Closing the client abandons the pending connect. EndConnect is then never
+                // called, and the handle stays open: the abandoned connect still signals it.
+                SafeCloseClient(client);
+                return false;
+            }
+            using (handle)
+            {
                 // Throws on a refused or failed connect, and callers treat that as failure.
                 client.EndConnect(result);
                 return client.Connected;

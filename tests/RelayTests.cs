@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net.Sockets;
 using System.Text;
 using Xunit;
@@ -6,6 +7,7 @@ namespace TorriTec.Launcher.Tests
 {
     /// <summary>
     /// Against the game host stand-in at 10.77.0.2: echo on 7000, TLS on 7443, the gate on 9443.
+    /// No host answers at 10.77.0.3 on its link.
     /// </summary>
     public class RelayTests
     {
@@ -80,6 +82,17 @@ namespace TorriTec.Launcher.Tests
             GameEndpoint closed = Endpoint(false, false);
             closed.Port = 7001;
             Assert.Equal(-1, GameTlsRelay.ProbeEndpoint(closed, true).RttMs);
+            // As the program: the test host ignores an exception left on a pool thread, the program dies of it.
+            ProcessStartInfo start = new ProcessStartInfo(typeof(GameTlsRelay).Assembly.Location,
+                "probe --host 10.77.0.3 --port 7000 --tls-port 7443 --sni g0,g1,g2,g3,g4 --prefer-tls");
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            using (Process probe = Process.Start(start))
+            {
+                Assert.StartsWith("reachable: no", probe.StandardOutput.ReadToEnd());
+                probe.WaitForExit();
+                Assert.Equal(1, probe.ExitCode);
+            }
         }
 
         [Fact]
