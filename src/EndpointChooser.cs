@@ -26,10 +26,8 @@ namespace TorriTec.Launcher
                 Stopwatch clock = Stopwatch.StartNew();
                 try
                 {
-                    IAsyncResult connect = client.BeginConnect(address, endpoint.Port, null, null);
-                    if (!connect.AsyncWaitHandle.WaitOne(DirectProbeTimeoutMs))
+                    if (!GameTlsRelay.ConnectWithTimeout(client, address, endpoint.Port, DirectProbeTimeoutMs))
                         return result;
-                    client.EndConnect(connect);
                 }
                 catch (SocketException)
                 {

@@ -463,7 +463,7 @@ namespace TorriTec.Launcher
             return sslPolicyErrors == SslPolicyErrors.None && certificate != null;
         }
 
-        private static bool ConnectWithTimeout(TcpClient client, IPAddress ip, int port, int timeoutMs)
+        internal static bool ConnectWithTimeout(TcpClient client, IPAddress ip, int port, int timeoutMs)
         {
             IAsyncResult result = client.BeginConnect(ip, port, null, null);
             WaitHandle handle = result.AsyncWaitHandle;
